@@ -14,6 +14,12 @@ namespace SimpleClock
             // mod there.
             get { return "简单时钟"; }
         }
+
+        // 实现接口属性Description。返回模组的描述。
+        public string Description
+        {
+            get { return "在屏幕右上角显示当前时间"; }
+        }
     }
 
     // 基于CS读取进度的类，实现的接口是LoadingExtensionBase
@@ -49,5 +55,14 @@ namespace SimpleClock
         public GUIContent content = new GUIContent();
         private Vector2 contentSize = new Vector2();
         public Transform parent;
+
+        // 每次界面绘制时，在屏幕右上角画出当前时间
+        void OnGUI()
+        {
+            content.text = DateTime.Now.ToString("HH:mm:ss");
+            contentSize = style.CalcSize(content);
+            rect = new Rect(Screen.width - contentSize.x, 0, contentSize.x, contentSize.y);
+            GUI.Label(rect, content, style);
+        }
     }
 }
