@@ -229,8 +229,9 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> messages = new Dictionary<(Type, string), System.Reflection.MethodInfo>();
 
-        // Called by the game after its simulation step of a frame.
+        // The game's simulation step of a frame, after Update; the renderer, after LateUpdate.
         public static event Action OnSimulationStep;
+        public static event Action OnRender;
 
         public static T FindExact<T>() where T : Component
         {
@@ -333,6 +334,7 @@ namespace UnityEngine
             foreach (Behaviour b in Behaviours()) if (b.started) Send(b, "Update");
             OnSimulationStep?.Invoke();
             foreach (Behaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
+            OnRender?.Invoke();
             foreach (Behaviour b in Behaviours())
             {
                 if (!(b is MonoBehaviour mb)) continue;
@@ -399,6 +401,7 @@ namespace UnityEngine
             objects.Clear();
             pendingDestroy.Clear();
             OnSimulationStep = null;
+            OnRender = null;
         }
     }
 
