@@ -15,7 +15,7 @@ namespace Example
 {
     public class Host
     {
-        public static readonly string[] Libraries = { "AllSpacesUnlockable", "FPSDisplay", "SimpleClock" };
+        public static readonly string[] Libraries = { "AllSpacesUnlockable", "CityDrive", "FPSDisplay", "SimpleClock" };
 
         readonly TextWriter output;
         public readonly List<IUserMod> mods = new List<IUserMod>();
@@ -120,6 +120,8 @@ namespace Example
                     case "dt": Time.deltaTime = Number(value); break;
                     case "click": actions.Add(() => Click(value, events)); break;
                     case "set": actions.Add(() => Set(value)); break;
+                    case "hover": ToolBase.mouseInstance = Instance(value); break;
+                    case "select": actions.Add(() => WorldInfoPanel.Open(Instance(value))); break;
                     default:
                         if (!Enum.TryParse(token, out KeyCode code)) throw new ArgumentException("unknown input: " + token);
                         held.Add(code);
@@ -136,6 +138,25 @@ namespace Example
             events.Add(new Event { type = EventType.Repaint, mousePosition = mouse });
             Scene.RunFrame(events);
             frame++;
+        }
+
+        // building:<id>, segment:<id>, vehicle:<id>, citizen:<id>, animal:<id> (a citizen instance) or none.
+        static InstanceID Instance(string spec)
+        {
+            InstanceID id = default(InstanceID);
+            string[] parts = spec.Split(':');
+            if (parts[0] == "none") return id;
+            uint n = uint.Parse(parts[1]);
+            switch (parts[0])
+            {
+                case "building": id.Building = (ushort)n; break;
+                case "segment": id.NetSegment = (ushort)n; break;
+                case "vehicle": id.Vehicle = (ushort)n; break;
+                case "citizen": id.Citizen = n; break;
+                case "animal": id.CitizenInstance = (ushort)n; break;
+                default: throw new ArgumentException("unknown object: " + spec);
+            }
+            return id;
         }
 
         static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
@@ -190,13 +211,15 @@ namespace Example
             s.AppendLine("== screen, frame " + frame + " ==");
             Camera cam = Camera.main;
             if (cam != null)
-                s.AppendLine(string.Format(inv, "camera: position {0} angles {1} fov {2:0.0} near {3:0.00}", F(cam.transform.position), F(cam.transform.eulerAngles), cam.fieldOfView, cam.nearClipPlane));
+                s.AppendLine(string.Format(inv, "camera: position {0} angles {1} fov {2:0.0} near {3:0.00} overview {4}", F(cam.transform.position), F(cam.transform.eulerAngles), cam.fieldOfView, cam.nearClipPlane,
+                    cam.GetComponent<CameraController>()?.enabled == true ? "on" : "off"));
             s.AppendLine("cursor: " + (Cursor.visible ? "visible" : "hidden"));
             UIView view = UIView.GetAView();
             if (view != null)
                 foreach (UIComponent c in view.All().Where(c => c.isShown))
                 {
                     string value = Text(c) != null ? " \"" + Text(c) + "\"" : "";
+                    if (c is UIButton bt && string.IsNullOrEmpty(bt.text) && bt.normalFgSprite != null) value = " [" + bt.normalFgSprite + "]";
                     if (c is UISlider sl) value = " value " + sl.value.ToString("0.##", inv);
                     if (c is UICheckBox cb) value = cb.isChecked ? " [x]" : " [ ]";
                     if (c is UIListBox lb) value = " selected " + (lb.selectedIndex >= 0 ? "\"" + lb.items[lb.selectedIndex] + "\"" : "none");
@@ -205,6 +228,14 @@ namespace Example
                 }
             foreach (GUI.DrawnLabel l in GUI.drawn)
                 s.AppendLine(string.Format(inv, "label: \"{0}\" {1} at ({2:0.0}, {3:0.0}){4}", l.text, l.color, l.rect.x, l.rect.y, string.IsNullOrEmpty(l.tooltip) ? "" : " tooltip \"" + l.tooltip + "\""));
+            s.AppendLine("tool: " + (ToolBase.current == null ? "none" : ToolBase.current.GetType().Name));
+            foreach (MeshFilter m in UnityEngine.Object.FindObjectsOfType<MeshFilter>(true))
+                s.AppendLine(string.Format(inv, "path mesh: {0} {1} {2} points {3} height {4:0.0}", m.name, m.gameObject.activeInHierarchy ? "active" : "inactive",
+                    m.GetComponent<MeshRenderer>().material.color, m.mesh.vertices.Length / 2, m.transform.position.y));
+            if (view != null)
+                foreach (UITextureSprite sprite in view.All().OfType<UITextureSprite>().Where(c => c.isShown))
+                    if (sprite.texture is RenderTexture rt)
+                        foreach (var r in rt.rendered) s.AppendLine("preview: " + r.Key + " " + r.Value);
             GameAreaManager areaManager = Scene.FindExact<GameAreaManager>();
             if (areaManager != null) s.AppendLine("areas: " + areaManager.m_areaCount + " unlocked, the city may unlock " + areaManager.m_maxAreaCount);
             return s.ToString();

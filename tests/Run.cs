@@ -31,12 +31,20 @@ namespace Tests
             return host.ScreenText();
         }
 
+        bool unloaded;
+
         public string Unload()
         {
+            unloaded = true;
             host.Unload();
             return host.ScreenText();
         }
 
-        public void Dispose() { Directory.SetCurrentDirectory(previous); }
+        // A run left loaded is unloaded, so that no redirect outlives it.
+        public void Dispose()
+        {
+            if (!unloaded) Unload();
+            Directory.SetCurrentDirectory(previous);
+        }
     }
 }

@@ -48,6 +48,12 @@ namespace UnityEngine
             return null;
         }
 
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
+        {
+            return Scene.objects.Where(go => !go.destroyed && (includeInactive || go.activeInHierarchy)).SelectMany(go => go.components)
+                .Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
+        }
+
         // A copy of the object and its components' fields.
         public static Object Instantiate(Object original)
         {
@@ -90,6 +96,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
+
+        public T[] GetComponents<T>() { return components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray(); }
 
         public Component GetComponent(Type type)
         {
@@ -442,5 +450,13 @@ namespace UnityEngine
         }
 
         public static Camera current { get { return main; } }
+
+        // Records into the target texture what was queued for this camera.
+        public void Render()
+        {
+            if (targetTexture == null) return;
+            targetTexture.rendered.Clear();
+            if (Graphics.queued.TryGetValue(this, out var list)) { targetTexture.rendered.AddRange(list); list.Clear(); }
+        }
     }
 }

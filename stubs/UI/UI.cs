@@ -64,7 +64,15 @@ namespace ColossalFramework.UI
         }
 
         // Whether it shows: it and all its parents are visible.
-        public bool isShown { get { return visibleSelf && gameObject != null && gameObject.activeInHierarchy && (parent == null || parent.isShown); } }
+        public bool isShown
+        {
+            get
+            {
+                if (!visibleSelf || gameObject == null || !gameObject.activeInHierarchy) return false;
+                UIComponent p = parent;
+                return p != null ? p.isShown : transform.parent?.GetComponent<UIView>()?.visible ?? true;
+            }
+        }
 
         public void Show() { isVisible = true; }
         public void Hide() { isVisible = false; }
@@ -325,6 +333,8 @@ namespace ColossalFramework.UI
     public class UIView : MonoBehaviour
     {
         public float ratio { get; set; } = 1f;
+        // The whole UI shows only while the view is visible.
+        public bool visible { get; set; } = true;
         public UIComponent defaultTooltipBox { get; internal set; }
 
         public IEnumerable<UIComponent> components

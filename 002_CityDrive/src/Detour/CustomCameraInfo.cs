@@ -1,4 +1,5 @@
 using ColossalFramework.Globalization;
+using ColossalFramework.Math;
 using System.Reflection;
 using UnityEngine;
 
@@ -76,6 +77,7 @@ namespace CityDrive.Detour
             // Clearing the Redirection and activated means the next load builds it again from
             // scratch.
             CustomIntersect = null;
+            _enabled = false;
             activated = false;
         }
 

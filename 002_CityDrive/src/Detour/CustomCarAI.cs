@@ -133,11 +133,7 @@ namespace CityDrive.Detour
       if (customSimulationStep_6 != null && _detoured)
       {
         customSimulationStep_6.Revert();
-        _detoured = false;
       }
-      // _detoured was already cleared by the first block whenever the first redirection existed.
-      // In that case the second Revert is skipped, even though its field is set to null just
-      // below.
       if (customSimulationStep_3 != null && _detoured)
       {
         customSimulationStep_3.Revert();
@@ -145,6 +141,8 @@ namespace CityDrive.Detour
       }
       customSimulationStep_6 = null;
       customSimulationStep_3 = null;
+      _detoured = false;
+      _enabled = false;
       activated = false;
     }
 

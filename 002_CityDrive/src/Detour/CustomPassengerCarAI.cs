@@ -97,6 +97,7 @@ namespace CityDrive.Detour
             }
 
             customSimulationStep = null;
+            _enabled = false;
             activated = false;
         }
 

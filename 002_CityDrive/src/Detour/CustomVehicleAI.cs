@@ -80,6 +80,7 @@ namespace CityDrive.Detour
             }
 
             customCalculateTargetSpeed = null;
+            _enabled = false;
             activated = false;
         }
 

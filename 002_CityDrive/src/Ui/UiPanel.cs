@@ -418,7 +418,7 @@ namespace CityDrive.Ui
         /// <summary>
         /// Label D is set through its own methods, so these three calls leave it unchanged.
         /// </summary>
-        public void setCurrTargetInfoText(string strA, string strB, string strC)
+        public void setCurrTargetInfoText(string strA = "", string strB = "", string strC = "")
         {
             currTargetInfoLabelA.text = strA;
             currTargetInfoLabelB.text = strB;
@@ -432,7 +432,7 @@ namespace CityDrive.Ui
             currTargetInfoLabelC.textColor = colorC;
         }
 
-        public void setCurrTargetInfoTextD(string str)
+        public void setCurrTargetInfoTextD(string str = "")
         {
             currTargetInfoLabelD.text = str;
         }
