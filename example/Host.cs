@@ -85,8 +85,8 @@ namespace Example
 
         public void Line(string line)
         {
-            int hash = line.IndexOf('#');
-            string text = (hash >= 0 && !Regex.IsMatch(line.Substring(0, hash), "=\\S*$") ? line.Substring(0, hash) : line).Trim();
+            // A comment starts at a # that begins a word outside quotes (click=Name#2 numbers a match).
+            string text = Regex.Replace(line, "^((?:[^\"#]|\"[^\"]*\"|(?<=\\S)#)*)(?:(?<!\\S)#.*)?$", "$1").Trim();
             if (text.Length == 0) return;
             if (text == "show") { PrintScreen(); return; }
             Match wait = Regex.Match(text, "^wait\\s+(\\d+)$");
@@ -218,7 +218,7 @@ namespace Example
             if (view != null)
                 foreach (UIComponent c in view.All().Where(c => c.isShown))
                 {
-                    string value = Text(c) != null ? " \"" + Text(c) + "\"" : "";
+                    string value = Text(c) != null ? " \"" + Text(c).Replace("\n", "\\n") + "\"" : "";
                     if (c is UIButton bt && string.IsNullOrEmpty(bt.text) && bt.normalFgSprite != null) value = " [" + bt.normalFgSprite + "]";
                     if (c is UISlider sl) value = " value " + sl.value.ToString("0.##", inv);
                     if (c is UICheckBox cb) value = cb.isChecked ? " [x]" : " [ ]";
@@ -236,6 +236,13 @@ namespace Example
                 foreach (UITextureSprite sprite in view.All().OfType<UITextureSprite>().Where(c => c.isShown))
                     if (sprite.texture is RenderTexture rt)
                         foreach (var r in rt.rendered) s.AppendLine("preview: " + r.Key + " " + r.Value);
+            s.AppendLine("visible vehicles: " + RenderManager.visibleVehicles);
+            foreach (ushort id in RenderManager.visibleVehicleIds)
+            {
+                Vehicle v = VehicleManager.instance.m_vehicles.m_buffer[id];
+                s.AppendLine(string.Format(inv, "vehicle {0} {1} \"{2}\" at {3} speed {4:0.00}", id, v.Info.name,
+                    InstanceManager.instance.GetName(new InstanceID { Vehicle = id }), F(v.GetLastFramePosition()), v.GetLastFrameVelocity().magnitude));
+            }
             GameAreaManager areaManager = Scene.FindExact<GameAreaManager>();
             if (areaManager != null) s.AppendLine("areas: " + areaManager.m_areaCount + " unlocked, the city may unlock " + areaManager.m_maxAreaCount);
             return s.ToString();

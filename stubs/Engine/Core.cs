@@ -29,6 +29,7 @@ namespace UnityEngine
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && destroyed; }
         public override int GetHashCode() { return base.GetHashCode(); }
         public static implicit operator bool(Object o) { return o != null; }
+        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         // Deferred to the end of the frame, as in the engine.
         public static void Destroy(Object obj)

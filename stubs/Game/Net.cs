@@ -335,12 +335,12 @@ public struct NetLane
         reservedNow += size;
     }
 
-    // A reservation counts in its own simulation frame and the next one, then lapses.
+    // A reservation counts in its own simulation step (16 frames) and the next one, then lapses.
     void Decay()
     {
         uint frame = Singleton<SimulationManager>.instance.m_currentFrameIndex;
         if (frame == reservedFrame) return;
-        reservedBefore = frame == reservedFrame + 1 ? reservedNow : 0f;
+        reservedBefore = frame - reservedFrame <= 16 ? reservedNow : 0f;
         reservedNow = 0f;
         reservedFrame = frame;
     }

@@ -7,6 +7,7 @@ public class RenderManager
 {
     // How many vehicles passed the camera's Intersect test in the last rendered frame.
     public static int visibleVehicles;
+    public static readonly System.Collections.Generic.List<ushort> visibleVehicleIds = new System.Collections.Generic.List<ushort>();
 
     // The view volume of a camera: six planes whose normals point into it, its bounding box, and the
     // offset along which shadows fall.
@@ -60,6 +61,7 @@ public class RenderManager
     public static void RenderFrame()
     {
         visibleVehicles = 0;
+        visibleVehicleIds.Clear();
         Camera camera = Camera.main;
         if (camera == null) return;
         CameraInfo info = FromCamera(camera);
@@ -70,7 +72,7 @@ public class RenderManager
             VehicleInfo vehicleInfo = vehicles[i].Info;
             vehicles[i].GetSmoothPosition((ushort)i, out Vector3 position, out Quaternion rotation);
             Bounds bounds = vehicleInfo.m_mesh != null ? vehicleInfo.m_mesh.bounds : new Bounds(Vector3.zero, vehicleInfo.m_generatedInfo.m_size);
-            if (info.Intersect(position + rotation * bounds.center, bounds.extents.magnitude)) visibleVehicles++;
+            if (info.Intersect(position + rotation * bounds.center, bounds.extents.magnitude)) { visibleVehicles++; visibleVehicleIds.Add((ushort)i); }
         }
     }
 }

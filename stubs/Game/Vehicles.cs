@@ -223,15 +223,11 @@ public class VehicleAI : PrefabAI
         return Mathf.Sqrt(Mathf.Max(0f, targetSpeed * targetSpeed + 2f * braking * distance));
     }
 
+    // Puts the vehicle and its trailers into the world (and the grid).
     public virtual bool TrySpawn(ushort vehicleID, ref Vehicle vehicleData)
     {
         if ((vehicleData.m_flags & Vehicle.Flags.Spawned) != Vehicle.Flags.None) return true;
         VehicleManager manager = VehicleManager.instance;
-        if (manager.FindNearby(vehicleID, vehicleData.GetLastFramePosition(), m_info.m_generatedInfo.m_size.z * 0.5f) != 0)
-        {
-            vehicleData.m_flags |= Vehicle.Flags.WaitingSpace;
-            return false;
-        }
         vehicleData.m_flags = (vehicleData.m_flags & ~Vehicle.Flags.WaitingSpace) | Vehicle.Flags.Spawned;
         manager.AddToGrid(vehicleID, ref vehicleData, m_info.m_isLargeVehicle);
         int count = 0;
@@ -478,8 +474,8 @@ public class VehicleAI : PrefabAI
     }
 
     // The speed to aim for: the first target's, lowered for the turn toward it and so that braking
-    // still reaches each later target's speed and stops at the last one, never past it in one step. The direction turns at most
-    // 45 degrees from the heading.
+    // still reaches each later target's speed and stops at the last one, never past it in one step. The
+    // direction turns at most 45 degrees from the heading (and then slowly enough to come round).
     protected float PlanSpeed(ushort vehicleID, ref Vehicle vehicleData, ref Vehicle.Frame frameData, ref Vehicle leaderData, out Vector3 direction, out float distance)
     {
         Vector3 heading = VectorUtils.NormalizeXZ(frameData.m_rotation * Vector3.forward);
@@ -802,21 +798,6 @@ public class VehicleManager : Singleton<VehicleManager>
     {
         minX = GridCoord(center.x - radius); maxX = GridCoord(center.x + radius);
         minZ = GridCoord(center.z - radius); maxZ = GridCoord(center.z + radius);
-    }
-
-    // A spawned vehicle (not of the given vehicle's train) within radius of the position, or 0.
-    public ushort FindNearby(ushort vehicleID, Vector3 position, float radius)
-    {
-        Vehicle[] vehicles = m_vehicles.m_buffer;
-        ushort first = vehicles[vehicleID].GetFirstVehicle(vehicleID);
-        GridRange(position, radius + 16f, out int minX, out int minZ, out int maxX, out int maxZ);
-        for (int z = minZ; z <= maxZ; z++)
-            for (int x = minX; x <= maxX; x++)
-                for (ushort other = m_vehicleGrid[z * GridSize + x]; other != 0; other = vehicles[other].m_nextGridVehicle)
-                    if ((vehicles[other].m_flags & Vehicle.Flags.Spawned) != Vehicle.Flags.None && vehicles[other].GetFirstVehicle(other) != first
-                        && (vehicles[other].GetLastFramePosition() - position).sqrMagnitude < radius * radius)
-                        return other;
-        return 0;
     }
 
     // Frees the slot, with the vehicle's path, its trailers and its custom name.

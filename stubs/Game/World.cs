@@ -142,11 +142,13 @@ public static class DemoWorld
         NetInfo basic = Road("Basic Road", 8f, 1f, true, new[] { 1.5f }, new[] { -1.5f }, 6f);
         NetInfo ramp = Road("HighwayRamp", 4f, 1.4f, false, new[] { 0f }, new float[0], 0f);
         NetInfo highway = Road("Highway", 8f, 2f, false, new[] { -4f, 0f, 4f }, new float[0], 0f);
-        NetInfo smallRural = Road("Small Rural Highway", 5f, 1.6f, false, new[] { 2f }, new[] { -2f }, 0f);
-        NetInfo rural = Road("Rural Highway", 9f, 1.8f, false, new[] { 2f, 6f }, new[] { -2f, -6f }, 0f);
+        // Lanes in the order the add-on's lane matrix expects: where its first two entries are 0, two
+        // pedestrian lanes come first.
+        NetInfo smallRural = Road("Small Rural Highway", 7f, 1.6f, false, new[] { 2f }, new[] { -2f }, 5.5f);
+        NetInfo rural = Road("Rural Highway", 9f, 1.8f, false, new[] { 2.5f }, new[] { -2.5f }, 7.5f);
         Road("Four-Lane Highway", 10f, 2f, false, new[] { -6f, -2f, 2f, 6f }, new float[0], 0f);
-        Road("Five-Lane Highway", 12f, 2f, false, new[] { -8f, -4f, 0f, 4f, 8f }, new float[0], 0f);
-        Road("Large Highway", 14f, 2f, false, new[] { -10f, -6f, -2f, 2f, 6f, 10f }, new float[0], 0f);
+        Road("Five-Lane Highway", 14f, 2f, false, new[] { -8f, -4f, 0f, 4f, 8f }, new float[0], 12.5f);
+        Road("Large Highway", 16f, 2f, false, new[] { -10f, -6f, -2f, 2f, 6f, 10f }, new float[0], 14.5f);
 
         NetManager net = Singleton<NetManager>.instance;
         net.Reset();
