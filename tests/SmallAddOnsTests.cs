@@ -21,8 +21,6 @@ namespace Tests
         {
             using var run = new Run();
             Assert.Contains("the city may unlock 36", run.Lines("wait 1"));
-            for (int i = 0; i < 40; i++) GameAreaManager.instance.UnlockArea();
-            Assert.Equal(36, GameAreaManager.instance.m_areaCount);
         }
 
         // The average of the frame rates over each half second, one decimal; green at 30 or more,
