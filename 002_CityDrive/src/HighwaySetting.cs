@@ -108,8 +108,9 @@ namespace CityDrive
                         }
                         else {
                             // A key missing from the dictionary throws KeyNotFoundException, which
-                            // is caught and logged once per prefab.
-                            if (item.name.Contains(dictHighwayNames[key]))
+                            // is caught and logged once per prefab. As in the full scan, "h4" (Rural
+                            // Highway) leaves the "h3" Small Rural Highway alone.
+                            if (item.name.Contains(dictHighwayNames[key]) && !(key == "h4" && item.name.Contains(dictHighwayNames["h3"])))
                             {
                                 hwName = key;
                             }
