@@ -299,8 +299,8 @@ namespace CityDrive.Drive
 					List<uint> drivePathUnits = new List<uint>();
 
 					RemovePathMesh();
-					// The first leg becomes drivePath only on a click. A hover draws it and leaves
-					// it unowned.
+					// The first leg becomes drivePath only on a click. A hover draws it and releases
+					// it.
 					if (drivePath == 0)
 					{
                         Log.AppendText("Starting new path =================");
@@ -322,6 +322,7 @@ namespace CityDrive.Drive
 							{
 								DrawPathMesh(path, new Color(1.0f, 0.2f, 0.0f, 1.0f), 3f); //path
 							}
+							pathManager.ReleasePath(path);
 						}
 					}
 					else
@@ -446,17 +447,17 @@ namespace CityDrive.Drive
 									pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit = 0;
 									break;
 								case 2:
-									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit;
+									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = drivePathUnits[drivePathUnits.Count - 1];
 									pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit = 0;
 									break;
 								case 3:
 									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_positionCount += 1;
-									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit;
+									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = drivePathUnits[drivePathUnits.Count - 1];
 									pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit = 0;
 									break;
 								case 4:
-									pathUnits[drivePathUnits[drivePathUnits.Count - 3]].m_nextPathUnit = pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit;
-									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit;
+									pathUnits[drivePathUnits[drivePathUnits.Count - 3]].m_nextPathUnit = drivePathUnits[drivePathUnits.Count - 2];
+									pathUnits[drivePathUnits[drivePathUnits.Count - 2]].m_nextPathUnit = drivePathUnits[drivePathUnits.Count - 1];
 									pathUnits[drivePathUnits[drivePathUnits.Count - 1]].m_nextPathUnit = 0;
 									break;
 								default:

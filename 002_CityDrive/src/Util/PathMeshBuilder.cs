@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ColossalFramework;
+using ColossalFramework.Math;
 using UnityEngine;
 
 namespace CityDrive.Util
@@ -22,10 +23,16 @@ namespace CityDrive.Util
             {
                 for (int i = 0; i < pathManager.m_pathUnits.m_buffer[unit].m_positionCount; i++)
                 {
-                    NetLane lane = netManager.m_lanes.m_buffer[PathManager.GetLaneID(pathManager.m_pathUnits.m_buffer[unit].GetPosition(i))];
+                    PathUnit.Position position = pathManager.m_pathUnits.m_buffer[unit].GetPosition(i);
+                    Bezier3 curve = netManager.m_lanes.m_buffer[PathManager.GetLaneID(position)].m_bezier;
+                    // Each lane is drawn in the direction of travel: from its end nearer the point
+                    // before (the first lane from the end away from its exit) to the position's offset.
+                    float exit = position.m_offset / 255f;
+                    float entry = points.Count == 0 ? (exit < 0.5f ? 1f : 0f)
+                        : (curve.a - points[points.Count - 1]).sqrMagnitude <= (curve.d - points[points.Count - 1]).sqrMagnitude ? 0f : 1f;
                     for (int step = 0; step <= 4; step++)
                     {
-                        points.Add(lane.m_bezier.Position(step / 4f));
+                        points.Add(curve.Position(Mathf.Lerp(entry, exit, step / 4f)));
                     }
                 }
             }
