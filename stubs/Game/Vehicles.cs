@@ -586,6 +586,20 @@ public class CarAI : VehicleAI
             VehicleManager.instance.ReleaseVehicle(vehicleID);
     }
 
+    // A car that sets out from a building comes out of it facing the way its path starts on the lane.
+    protected override void PathfindSuccess(ushort vehicleID, ref Vehicle data)
+    {
+        base.PathfindSuccess(vehicleID, ref data);
+        if (data.m_sourceBuilding == 0 || !PathManager.instance.m_pathUnits.m_buffer[data.m_path].GetPosition(0, out PathUnit.Position start)) return;
+        uint lane = PathManager.GetLaneID(start);
+        Vehicle.Frame frame = data.GetLastFrameData();
+        PathUnit.CalculatePathPositionOffset(lane, frame.m_position, out byte offset);
+        NetManager.instance.m_lanes.m_buffer[lane].CalculatePositionAndDirection(offset / 255f, out Vector3 _, out Vector3 way);
+        frame.m_rotation = Quaternion.LookRotation(VectorUtils.NormalizeXZ(start.m_offset < offset ? -way : way));
+        frame.m_velocity = Vector3.zero;
+        data.SetFrame(data.m_lastFrame, frame);
+    }
+
     // Steers toward the targets at the speed they allow, slowed for the vehicles ahead; counts the
     // traffic flow and reserves room on the lane it drives on.
     [MethodImpl(MethodImplOptions.NoInlining)]
