@@ -28,6 +28,22 @@ namespace Tests
         static int Visible(string screen) { return int.Parse(screen.Split('\n').Last(l => l.StartsWith("visible vehicles: ")).Substring(18)); }
 
         [Fact]
+        public void SlowTaggedCarsLeaveTheirStopsAndKeepDriving()
+        {
+            using var run = new Run();
+            run.Lines("wait 1");
+            for (ushort id = 1; id <= 4; id++) Name(id, "W|--");
+            // Each car sets out again from every stop it reaches: a new path each time.
+            int[] trips = new int[5];
+            for (int f = 0; f < 600; f++)
+            {
+                run.Lines("wait 1");
+                for (int id = 1; id <= 4; id++) if ((Cars[id].m_flags & Vehicle.Flags.WaitingPath) != 0) trips[id]++;
+            }
+            Assert.All(trips.Skip(1), t => Assert.True(t >= 2));
+        }
+
+        [Fact]
         public void TwoRoadstersOnTheSameRoadsReachTheSpeedsOfTheirTags()
         {
             using var run = new Run();
@@ -67,14 +83,17 @@ namespace Tests
         public void ACongestedCarIsReleasedUnlessDriven(string name, bool kept)
         {
             using var run = new Run();
-            run.Lines("wait 1");
-            Name(3, name);
             NetLane[] lanes = NetManager.instance.m_lanes.m_buffer;
-            for (int f = 0; f < 600 && (Cars[3].m_flags & Vehicle.Flags.Created) != 0; f++)
+            void Jam()
             {
                 for (int i = 1; i <= NetManager.instance.m_laneCount; i++) lanes[i].ReserveSpace(1000f);
                 run.Lines("wait 1");
             }
+            // Every lane ahead is full: the hatchback's step marks it congested; then it gets its name.
+            for (int f = 0; f < 600 && (Cars[3].m_flags & Vehicle.Flags.Congestion) == 0; f++) Jam();
+            Name(3, name);
+            Jam();
+            Jam();
             Assert.Equal(kept, (Cars[3].m_flags & Vehicle.Flags.Created) != 0);
         }
 
