@@ -710,23 +710,10 @@ public class PassengerTrainAI : TrainAI { }
 public class CargoTrainAI : TrainAI { }
 public class MetroTrainAI : TrainAI { }
 
-public class AircraftAI : VehicleAI
-{
-    public override void SimulationStep(ushort vehicleID, ref Vehicle vehicleData, ref Vehicle.Frame frameData, ushort leaderID, ref Vehicle leaderData, int lodPhysics)
-    {
-        StepAlongTargets(vehicleID, ref vehicleData, ref frameData, leaderID, ref leaderData, lodPhysics);
-        base.SimulationStep(vehicleID, ref vehicleData, ref frameData, leaderID, ref leaderData, lodPhysics);
-    }
-}
+// Aircraft and ships are only told apart by kind here: the demo city has none.
+public class AircraftAI : VehicleAI { }
 
-public class ShipAI : VehicleAI
-{
-    public override void SimulationStep(ushort vehicleID, ref Vehicle vehicleData, ref Vehicle.Frame frameData, ushort leaderID, ref Vehicle leaderData, int lodPhysics)
-    {
-        StepAlongTargets(vehicleID, ref vehicleData, ref frameData, leaderID, ref leaderData, lodPhysics);
-        base.SimulationStep(vehicleID, ref vehicleData, ref frameData, leaderID, ref leaderData, lodPhysics);
-    }
-}
+public class ShipAI : VehicleAI { }
 
 public class VehicleManager : Singleton<VehicleManager>
 {
