@@ -1,6 +1,8 @@
-// Starts the game's part: input lines from the file named as the argument, or from standard input.
+// Starts the game's part: input lines from the file named as the first argument, or from standard
+// input; a second argument names the load mode (NewGame unless told, e.g. LoadGame or NewMap).
 using System;
 using System.IO;
+using ICities;
 
 namespace Example
 {
@@ -8,8 +10,9 @@ namespace Example
     {
         public static void Main(string[] args)
         {
-            using (TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In)
-                new Host(Console.Out).Run(input);
+            LoadMode mode = args.Length > 1 ? Enum.Parse<LoadMode>(args[1]) : LoadMode.NewGame;
+            using (TextReader input = args.Length > 0 && args[0] != "-" ? new StreamReader(args[0]) : Console.In)
+                new Host(Console.Out).Run(input, mode);
         }
     }
 }
