@@ -28,7 +28,6 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp(t, 0f, 1f);
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
         public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
         public static float MoveTowards(float current, float target, float maxDelta) => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
@@ -268,21 +267,6 @@ namespace UnityEngine
             AnimationCurve c = new AnimationCurve();
             c.keys.Add((timeStart, valueStart)); c.keys.Add((timeEnd, valueEnd));
             return c;
-        }
-        // Piecewise linear through the keys (taken in time order), held constant outside them.
-        public float Evaluate(float time)
-        {
-            if (keys.Count == 0) return 0f;
-            List<(float time, float value)> k = new List<(float time, float value)>(keys);
-            k.Sort((p, q) => p.time.CompareTo(q.time));
-            if (time <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Count; i++)
-                if (time <= k[i].time)
-                {
-                    float span = k[i].time - k[i - 1].time;
-                    return span <= 0f ? k[i].value : k[i - 1].value + (k[i].value - k[i - 1].value) * (time - k[i - 1].time) / span;
-                }
-            return k[k.Count - 1].value;
         }
     }
 
