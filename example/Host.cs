@@ -117,6 +117,7 @@ namespace Example
                     case "mx": axes["Mouse X"] = Number(value); break;
                     case "my": axes["Mouse Y"] = Number(value); break;
                     case "wheel": axes["Mouse ScrollWheel"] = Number(value); break;
+                    case "at": mouse = new Vector2(Number(value.Split(',')[0]), Number(value.Split(',')[1])); break;
                     case "dt": Time.deltaTime = Number(value); break;
                     case "click": actions.Add(() => Click(value, events)); break;
                     case "set": actions.Add(() => Set(value)); break;

@@ -55,6 +55,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FpsWindowIsDraggedAndTheNextRunStartsWhereItWasLeft()
+        {
+            string folder;
+            using (var run = new Run())
+            {
+                folder = run.folder;
+                Assert.Contains("\"60.0 FPS\" RGBA(0.000, 1.000, 0.000, 1.000) at (745.3, 210.0)",
+                    run.Lines("wait 40", "at=1080,20 mouse0", "mouse0 mx=-300 my=-200", "wait 1"));
+                run.Unload();
+            }
+            using (var next = new Run(folder))
+                Assert.Contains("FPS\" RGBA(0.000, 1.000, 0.000, 1.000) at (745.3, 210.0)", next.Lines("wait 40"));
+        }
+
+        [Fact]
         public void FpsHotkeyIsReboundFromTheKeyBindingOptions()
         {
             using var run = new Run();

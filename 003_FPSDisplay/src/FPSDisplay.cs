@@ -121,6 +121,7 @@ namespace FPSDisplay
 		void Start ()
 		{
 			hide = PlayerPrefs.GetInt ("FPSDisplayHide");
+			lastUISize = UIView.GetAView ().ratio;
 
 			// Default for 1920x1080: x = 960 + 85.3 = 1045.3, y = 10, size 75 by 50.
 			startRect = new Rect (
@@ -140,8 +141,8 @@ namespace FPSDisplay
 			accum += Time.timeScale / Time.deltaTime;
 			++frames;
 
-			// lastUISize holds the ratio from the previous frame, set in LateUpdate. On a change
-			// the saved position is dropped and the box goes back to its default spot for the
+			// lastUISize holds the ratio from the previous frame, set in Start and LateUpdate. On a
+			// change the saved position is dropped and the box goes back to its default spot for the
 			// current screen.
 			if (lastUISize != UIView.GetAView ().ratio) {
 				PlayerPrefs.DeleteKey ("FPSDisplayX");
