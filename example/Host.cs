@@ -117,7 +117,7 @@ namespace Example
                     case "mx": axes["Mouse X"] = Number(value); break;
                     case "my": axes["Mouse Y"] = Number(value); break;
                     case "wheel": axes["Mouse ScrollWheel"] = Number(value); break;
-                    case "at": mouse = new Vector2(Number(value.Split(',')[0]), Number(value.Split(',')[1])); break;
+                    case "at": float[] xy = Numbers(value); mouse = new Vector2(xy[0], xy[1]); break;
                     case "dt": Time.deltaTime = Number(value); break;
                     case "click": actions.Add(() => Click(value, events)); break;
                     case "set": actions.Add(() => Set(value)); break;
@@ -162,6 +162,8 @@ namespace Example
 
         static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
+        static float[] Numbers(string s) { return s.Split(',').Select(Number).ToArray(); }
+
         static string Text(UIComponent c) { return c is UITextComponent t ? t.text : null; }
 
         // The n-th visible component whose text or name matches.
@@ -196,7 +198,7 @@ namespace Example
             else if (c is UIListBox list) list.selectedIndex = int.Parse(value);
             else if (c is UIColorField field)
             {
-                float[] rgb = value.Split(',').Select(Number).ToArray();
+                float[] rgb = Numbers(value);
                 field.selectedColor = new Color(rgb[0], rgb[1], rgb[2], 1f);
             }
         }
