@@ -164,6 +164,8 @@ namespace FPSDisplay
 
 		IEnumerator FPS ()
 		{
+			// The first reading waits for a frame, so that at least one frame is counted.
+			yield return null;
 			while (true) {
 				float fps = accum / frames;
 				sFPS = fps.ToString ("f" + Mathf.Clamp (nbDecimal, 0, 10));
