@@ -149,9 +149,17 @@ namespace Tests
             Assert.Contains(1.2f, nears);
         }
 
+        // Up a slope the first person view looks up with the vehicle.
+        static void LooksUpTheSlope(ushort instance)
+        {
+            CitizenManager.instance.m_instances.m_buffer[instance].m_rotation = Quaternion.Euler(-10f, 0f, 0f);
+            for (int i = 0; i < 200; i++) InInstance(instance);
+            Assert.Equal(-10f, Mathf.DeltaAngle(0f, Cam.eulerAngles.x), 1);
+        }
+
         // A citizen riding the bus: first person at 0.9 of its height, 0.2 ahead; third person 4
-        // behind and 1.7 times that high; its name, age group and gender shown. Off the bus, the
-        // overview.
+        // behind and 1.7 times that high, Z with manual control bringing it in to 2 and no nearer;
+        // its name, age group and gender shown. Off the bus, the overview.
         [Fact]
         public void FollowingACitizenRidesAlongUntilItLeavesTheVehicle()
         {
@@ -159,8 +167,12 @@ namespace Tests
             string screen = run.Lines("wait 1", "select=citizen:3", "click=\"ModTools Button#4\"", "wait 10");
             Assert.Contains(Label("David Smith\\nSenior, Male\""), screen);
             Near(new Vector3(0f, 1.62f, 0.2f), InInstance(3));
+            LooksUpTheSlope(3);
             run.Lines("LeftControl V", "wait 1");
             Near(new Vector3(-0.006f, 1.62f * 1.7f, -4f), InInstance(3));
+            run.Lines("M", "wait 1");
+            for (int i = 0; i < 30; i++) run.Lines("Z");
+            Near(new Vector3(-0.003f, 1.62f * 1.7f, -2f), InInstance(3));
             VehicleManager.instance.ReleaseVehicle(4);
             Assert.Contains("overview on", run.Lines("wait 2"));
         }
@@ -173,6 +185,7 @@ namespace Tests
             using var run = new Run();
             Assert.Contains("near 0.30", run.Lines("wait 1", "select=animal:6", "click=\"ModTools Button#6\"", "wait 10"));
             Near(new Vector3(0f, 0.54f, 0.3f), InInstance(6));
+            LooksUpTheSlope(6);
             Assert.Contains("near 1.00", run.Lines("LeftControl V", "wait 1"));
             Near(new Vector3(-0.006f, 0.54f * 1.7f, -4f), InInstance(6));
             CitizenManager.instance.m_instances.m_buffer[6].m_flags = CitizenInstance.Flags.None;
@@ -194,6 +207,19 @@ namespace Tests
             Assert.Contains(Label("Train Engine"), run.Lines("mouse0", "wait 1", "mouse0", "wait 1"));
             OnlyKind("");
             Assert.Contains(Label("Train Engine"), run.Lines("N", "wait 1"));
+            Assert.False(Main.isOnWalkThrough);
+        }
+
+        // Escape while the walkthrough waits to try again ends it: the retry leaves the overview be.
+        [Fact]
+        public void LeavingTheWalkthroughWhileItWaitsToRetryEndsIt()
+        {
+            using var run = new Run();
+            run.Lines("wait 1");
+            OnlyKind("wTargetShip");
+            Assert.Contains(Label("No vehicle found"), run.Lines("LeftControl W", "wait 1"));
+            OnlyKind("wTargetOnRoad");
+            Assert.Contains("overview on", run.Lines("Escape", "wait 40"));
             Assert.False(Main.isOnWalkThrough);
         }
 

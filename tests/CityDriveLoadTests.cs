@@ -57,6 +57,19 @@ namespace Tests
             using var next = new Run(folder);
             next.Lines("wait 1");
             Assert.Equal(55f, CityDrive.CityDrive.thisInstance.config.fieldOfView);
+            Assert.All(Redirected, m => Assert.True(IsRedirected(m)));
+        }
+
+        // Each redirect switched off while loaded is put back, and switched on again is redone.
+        [Fact]
+        public void ARedirectSwitchedOffAndOnAgainIsRedoneWhileLoaded()
+        {
+            using var run = new Run();
+            run.Lines("wait 1");
+            CustomVehicleAI.enabled = CustomCarAI.enabled = CustomPassengerCarAI.enabled = CustomCameraInfo.enabled = false;
+            Assert.All(Redirected, m => Assert.False(IsRedirected(m)));
+            CustomVehicleAI.enabled = CustomCarAI.enabled = CustomPassengerCarAI.enabled = CustomCameraInfo.enabled = true;
+            Assert.All(Redirected, m => Assert.True(IsRedirected(m)));
         }
 
         [Fact]

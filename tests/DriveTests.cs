@@ -80,6 +80,8 @@ namespace Tests
             string screen = run.Lines("wait 3", "LeftControl Q", "set=UIListBox#1:2", "wait 1");
             Assert.Contains("selected \"* Roadster\"", screen);
             Assert.Contains("preview: 1234567.Roadster_Data RGBA(1.000, 1.000, 1.000, 0.000)", screen);
+            Assert.Contains("UIListBox UIListBox selected \"* Roadster\" at (1515.0, 345.0", screen);
+            Assert.Contains("UIScrollbar UIScrollbar at (1885.0, 345.0", screen);
             Assert.Contains("preview: 1234567.Roadster_Data RGBA(1.000, 0.000, 0.000, 0.000)", run.Lines("set=UIColorField#1:1,0,0", "wait 1"));
             string saved = System.IO.File.ReadAllText(System.IO.Path.Combine(run.folder, "CityDrive.xml"));
             Assert.Contains("<driveCarName>1234567.Roadster_Data</driveCarName>", saved);
@@ -103,6 +105,7 @@ namespace Tests
             Assert.Contains("UIButton UIButton \"Start\"", screen);
             Assert.Equal(0, Orphans());
             screen = run.Lines("mouse1", "wait 1");
+            Assert.Equal(0, Orphans());
             Assert.DoesNotContain("path mesh", screen);
             Assert.DoesNotContain("\"Start\"", screen);
             Assert.Contains("\"from: [Click biulding to set]\\nto: \"", screen);
@@ -212,7 +215,8 @@ namespace Tests
 
         // The route so far (City Hall to Highway Services: five positions) is held in units of the sizes
         // given; a hover previews the leg to the Grand Hotel and puts the route back, a click joins it
-        // in place of the route's last position.
+        // in place of the route's last position. A route of two positions cannot be joined: set-up
+        // starts again, and no unit of the route or the leg stays held.
         [Theory]
         [InlineData("", false)]
         [InlineData("", true)]
@@ -224,6 +228,8 @@ namespace Tests
         [InlineData("4,1", true)]
         [InlineData("3,1,1", false)]
         [InlineData("3,1,1", true)]
+        [InlineData("2", true)]
+        [InlineData("1,1", false)]
         public void CheckTargetPositionsPreviewsOrJoinsALeg(string sizes, bool clicked)
         {
             using var run = new Run();
@@ -256,6 +262,11 @@ namespace Tests
 
             List<PathUnit.Position> after = Chain(drive.drivePath);
             Assert.Equal(Created() - created, UnitCount(drive.drivePath) - units);
+            if (before.Count == 2)
+            {
+                Assert.Empty(after);
+                return;
+            }
             if (!clicked)
             {
                 Assert.Equal(before, after);

@@ -83,6 +83,10 @@ namespace Tests
             string overview = run.Lines("Tab", "wait 1");
             Assert.Contains("cursor: visible", overview);
             Assert.Contains("ui: UIButton UIButton [InfoIconTrafficCongestion]", overview);
+            // A camera button with nothing selected goes back to the overview, its UI shown.
+            overview = run.Lines("click=\"ModTools Button\"", "wait 1");
+            Assert.Contains("overview on", overview);
+            Assert.Contains("ui: UIButton UIButton [InfoIconTrafficCongestion]", overview);
         }
 
         [Fact]

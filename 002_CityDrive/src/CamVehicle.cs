@@ -667,7 +667,7 @@ public class CamVehicle : MonoBehaviour{
         // The two inner control points are built from each frame's velocity, so the interpolated
         // path bends the way the vehicle was moving instead of cutting a straight line between the
         // samples.
-        bezier.b = frameData.m_position + frameData.m_velocity * 0.233f;
+        bezier.b = frameData.m_position + frameData.m_velocity * 0.33f;
         bezier.c = frameData2.m_position - frameData2.m_velocity * 0.33f;
         bezier.d = frameData2.m_position;
         position = bezier.Position(num2);
@@ -740,8 +740,8 @@ public class CamVehicle : MonoBehaviour{
                     // The sign comes from an integer in -10..9 with zero turned into 1, so in
                     // front and behind are nearly equally likely; dividing by its absolute value
                     // leaves only plus or minus 1.
-                    int forwardSign = new System.Random().Next(-10, +10);
-                    int sideSign = new System.Random().Next(-5, +5);
+                    int forwardSign = Random.Range(-10, +10);
+                    int sideSign = Random.Range(-5, +5);
 
                     if(forwardSign == 0){forwardSign = 1;}
                     if(sideSign == 0){sideSign = 1;}
@@ -786,8 +786,8 @@ public class CamVehicle : MonoBehaviour{
                 // while the vehicle passes it.
                 if(initDemoViewPosition){
 
-                    int forwardSign = new System.Random().Next(-10, +10);
-                    int sideSign = new System.Random().Next(-5, +5);
+                    int forwardSign = Random.Range(-10, +10);
+                    int sideSign = Random.Range(-5, +5);
 
                     if(forwardSign == 0){forwardSign = 1;}
                     if(sideSign == 0){sideSign = 1;}

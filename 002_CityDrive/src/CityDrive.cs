@@ -583,10 +583,11 @@ namespace CityDrive
                     }
                     Log.AppendText("Zero id vehicle");
                     // cameraMode is still the old value here, so when coming from the overview
-                    // camera, SetMode(0) does not take the restoring branch. ResumeFocal is then
-                    // called directly.
+                    // camera, SetMode(0) does not take the restoring branch. ResumeFocal and
+                    // HideUI(false) are then called directly.
                     SetMode(0);
                     ResumeFocal();
+                    HideUI(false);
                     return;
                 }
                 else
@@ -618,6 +619,7 @@ namespace CityDrive
                     Log.AppendText("Zero id citizen");
                     SetMode(0);
                     ResumeFocal();
+                    HideUI(false);
                     return;
                 }
                 else
@@ -648,6 +650,7 @@ namespace CityDrive
                     Log.AppendText("Zero id animal");
                     SetMode(0);
                     ResumeFocal();
+                    HideUI(false);
                     return;
                 }
                 else
@@ -691,6 +694,8 @@ namespace CityDrive
 
         public void WalkthroughModeSwitchTarget()
         {
+            // A retry left pending when the user ended the walkthrough does nothing.
+            if (!isOnWalkThrough) return;
             uint method;
             if (config.wTargetCitizen || config.wTargetAnimal)
             {
@@ -812,7 +817,7 @@ namespace CityDrive
                 // through SetMode ends set-up, so the two states never overlap.
                 SetMode(0);
                 // Set-up uses its own tool on the GameController object. The else branch destroys
-                // it and puts DefaultTool back.
+                // it and, when set-up had it, puts DefaultTool back.
                 uiTool = GameObject.FindWithTag("GameController").AddComponent<UiTool>();
                 driveVehicle.InitDriveSet();
             }
@@ -822,9 +827,10 @@ namespace CityDrive
                 uiPanel.setCurrTargetInfoTextD();
                 uiPanel.currTargetInfoLabelD.Hide();
 
+                if (uiTool != null)
+                    GameObject.FindWithTag("GameController").AddComponent<DefaultTool>();
                 Destroy(uiTool);
                 uiTool = null;
-                GameObject.FindWithTag("GameController").AddComponent<DefaultTool>();
                 driveVehicle.EscapeDriveSet();
                 if (!inCarDrive)
                     driveVehicle.RemovePathMesh();

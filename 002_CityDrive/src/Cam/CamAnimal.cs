@@ -162,8 +162,8 @@ namespace CityDrive.Cam
                     }
 
                     float left = camera.transform.localEulerAngles.y - lookAtOffsetLeft * mainInstance.config.cameraSensitivity;
-                    float up = camera.transform.localEulerAngles.x + lookAtOffsetUp * mainInstance.config.cameraSensitivity * (mainInstance.config.invertYAxis ? -1 : 1);
-                    camera.transform.localEulerAngles = new Vector3(-up, left, 0);
+                    float up = camera.transform.localEulerAngles.x - lookAtOffsetUp * mainInstance.config.cameraSensitivity * (mainInstance.config.invertYAxis ? -1 : 1);
+                    camera.transform.localEulerAngles = new Vector3(up, left, 0);
                     camera.transform.rotation = Quaternion.Slerp(lastRot, camera.transform.rotation, Time.deltaTime * 3f);
                 }
                 else

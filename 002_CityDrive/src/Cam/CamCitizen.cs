@@ -194,14 +194,14 @@ namespace CityDrive.Cam
                         Cursor.visible = true;
                     }
 
-                    // Mouse look is applied as Euler offsets on top of the forward LookAt. Pitch
-                    // is negated when written back, so the sign of lookAtOffsetUp decides whether
-                    // the view tilts up or down.
+                    // Mouse look is applied as Euler offsets on top of the forward LookAt. Only
+                    // the pitch offset is negated, so the sign of lookAtOffsetUp decides whether
+                    // the view tilts up or down, and the LookAt pitch of a slope is kept.
                     float left = camera.transform.localEulerAngles.y - lookAtOffsetLeft * mainInstance.config.cameraSensitivity;
                     float up = camera.transform.localEulerAngles.x;
-                    up += lookAtOffsetUp * mainInstance.config.cameraSensitivity * (mainInstance.config.invertYAxis ? -1 : 1);
+                    up -= lookAtOffsetUp * mainInstance.config.cameraSensitivity * (mainInstance.config.invertYAxis ? -1 : 1);
 
-                    camera.transform.localEulerAngles = new Vector3(-up, left, 0);
+                    camera.transform.localEulerAngles = new Vector3(up, left, 0);
 
                     // A factor of deltaTime * 3 moves about 5% of the way at 60 frames per second,
                     // so turns are smoothed over several frames.
@@ -315,16 +315,18 @@ namespace CityDrive.Cam
          */
         private bool UpdateCameraPositionForTpv()
         {
-            // Z and X adjust zoom and skip mouse input for that frame. Zoom changes made on that
-            // path are not clamped until a later frame reaches the Mathf.Clamp calls.
+            // Z and X adjust zoom and skip mouse input for that frame, within the same limits as
+            // the wheel below.
             if (Input.GetKey(KeyCode.Z))
             {
                 tpvOffsetDistance -= mainInstance.config.cameraSensitivity * 0.2f;
+                tpvOffsetDistance = Mathf.Clamp(tpvOffsetDistance, 1, 5);
                 return false;
             }
             else if (Input.GetKey(KeyCode.X))
             {
                 tpvOffsetDistance += mainInstance.config.cameraSensitivity * 0.2f;
+                tpvOffsetDistance = Mathf.Clamp(tpvOffsetDistance, 1, 5);
                 return false;
             }
             else if (Input.GetMouseButtonDown(1))

@@ -39,8 +39,8 @@ namespace CityDrive.Detour
         {
             if (_enabled && !_detoured)
             {
-                // The Redirection is built once; a later re-enable without Restore hits this null
-                // check and does not redirect again.
+                // The Redirection is built once; a later re-enable without Restore redirects it
+                // again.
                 if (CustomIntersect == null)
                 {
                     CustomIntersect = new Redirection
@@ -54,9 +54,9 @@ namespace CityDrive.Detour
                             "CustomIntersect",
                             new[] { typeof(Vector3), typeof(float) })
                     };
-                    CustomIntersect.Redirect();
-                    _detoured = true;
                 }
+                CustomIntersect.Redirect();
+                _detoured = true;
             }
             else if (!_enabled && _detoured)
             {

@@ -72,10 +72,10 @@ namespace CityDrive.Detour
                         detour = typeof(PassengerCarAIDetour).GetMethod("SimulationStep",
                                                                         new Type[] { typeof(ushort), typeof(Vehicle).MakeByRefType(), typeof(Vector3) })
                     };
-
-                    customSimulationStep.Redirect();
-                    _detoured = true;
                 }
+
+                customSimulationStep.Redirect();
+                _detoured = true;
             }
             else if (!_enabled && _detoured)
             {

@@ -59,10 +59,10 @@ namespace CityDrive.Detour
                                                                    BindingFlags.Instance |
                                                                    BindingFlags.NonPublic)
                     };
-
-                    customCalculateTargetSpeed.Redirect();
-                    _detoured = true;
                 }
+
+                customCalculateTargetSpeed.Redirect();
+                _detoured = true;
             } else if (!_enabled && _detoured) {
                 customCalculateTargetSpeed.Revert();
                 _detoured = false;

@@ -85,8 +85,8 @@ namespace CityDrive.Drive
 			}
 		}
 		/// <summary>
-		/// Resets the selection, the UI and the committed path id for a new route. The mesh is
-		/// destroyed here, but path units are not released.
+		/// Resets the selection, the UI and the committed path for a new route. The mesh is
+		/// destroyed and the committed path units are released here.
 		/// </summary>
 		public void InitDriveSet()
 		{
@@ -124,6 +124,7 @@ namespace CityDrive.Drive
 
 			i_drive_vehicle = 0;
 			defColor = new Color();
+			pathManager.ReleasePath(drivePath);
 			drivePath = 0;
 			RemovePathMesh();
 		}
@@ -155,6 +156,7 @@ namespace CityDrive.Drive
 			RemovePathMesh();
 			vehicleManager.m_vehicles.m_buffer[i_drive_vehicle].Unspawn(i_drive_vehicle);
 			pathManager.ReleasePath(drivePath);
+			drivePath = 0;
 		}
 		//-------------------- mousetool related ---------------------------------------+
 		public void SetBuildingPosition(InstanceID id, bool clicked)
@@ -361,6 +363,7 @@ namespace CityDrive.Drive
 								//send some exception log
 								//and reset set process
                                 Log.AppendText("!!* Exception happened 1: ");
+								pathManager.ReleasePath(path);
 								InitDriveSet();
 								return;
 							}
@@ -390,6 +393,7 @@ namespace CityDrive.Drive
 									//send some exception log
 									//and reset set process
                                     Log.AppendText("!!* Exception happened 2: ");
+									pathManager.ReleasePath(path);
 									InitDriveSet();
 									return;
 								}
@@ -400,6 +404,7 @@ namespace CityDrive.Drive
 								//send some exception log
 								//and reset set process
                                 Log.AppendText("!!* Exception happened 3: ");
+								pathManager.ReleasePath(path);
 								InitDriveSet();
 								return;
 							}

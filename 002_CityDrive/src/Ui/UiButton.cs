@@ -137,12 +137,12 @@ namespace CityDrive.Ui {
         /// new positions.
         /// </summary>
         public void RemoveUi() {
-            Destroy(citizenVehicleCameraButton);
-            Destroy(cityServiceVehicleCameraButton);
-            Destroy(publicTransportCameraButton);
-            Destroy(citizenCameraButton);
-            Destroy(touristCameraButton);
-            Destroy(animalCameraButton);
+            Destroy(citizenVehicleCameraButton.gameObject);
+            Destroy(cityServiceVehicleCameraButton.gameObject);
+            Destroy(publicTransportCameraButton.gameObject);
+            Destroy(citizenCameraButton.gameObject);
+            Destroy(touristCameraButton.gameObject);
+            Destroy(animalCameraButton.gameObject);
         }
     }
 }

@@ -451,12 +451,12 @@ namespace CityDrive.Ui
             UnityEngine.Object.Destroy(panelA.gameObject);
             UnityEngine.Object.Destroy(panelB.gameObject);
             UnityEngine.Object.Destroy(panelC.gameObject);
-            UnityEngine.Object.Destroy(rovButton);
-            UnityEngine.Object.Destroy(currTargetInfoLabelA);
-            UnityEngine.Object.Destroy(currTargetInfoLabelB);
-            UnityEngine.Object.Destroy(currTargetInfoLabelC);
-            UnityEngine.Object.Destroy(currTargetInfoLabelD);
-            UnityEngine.Object.Destroy(exitLabel);
+            UnityEngine.Object.Destroy(rovButton.gameObject);
+            UnityEngine.Object.Destroy(currTargetInfoLabelA.gameObject);
+            UnityEngine.Object.Destroy(currTargetInfoLabelB.gameObject);
+            UnityEngine.Object.Destroy(currTargetInfoLabelC.gameObject);
+            UnityEngine.Object.Destroy(currTargetInfoLabelD.gameObject);
+            UnityEngine.Object.Destroy(exitLabel.gameObject);
         }
 
 

@@ -337,7 +337,7 @@ namespace CityDrive.Ui
             scrollbar.height = height;
             scrollbar.orientation = UIOrientation.Vertical;
             scrollbar.pivot = UIPivotPoint.BottomLeft;
-            scrollbar.AlignTo(listBox, UIAlignAnchor.TopLeft);
+            scrollbar.AlignTo(listBox, UIAlignAnchor.TopRight);
             scrollbar.minValue = 0;
             scrollbar.value = 0;
             scrollbar.incrementAmount = 50;
